@@ -8,6 +8,54 @@ using System.Web.Script.Serialization;
 
 namespace Cylerio {
     /// <summary>
+    /// The embedded recipe: the texture archives in index order, and for each sprite its archive,
+    /// texture name without .dds, x, y, width, height and facing.
+    /// </summary>
+    public sealed class CompanionArtRecipe {
+        public List<string> archives;
+        public Dictionary<string, object[]> sprites;
+    }
+
+    /// <summary>
+    /// The launcher's record of the client files it generated, with the SHA-256 of each, in
+    /// Mods/Launcher/generated.json.
+    /// </summary>
+    public static class GeneratedFiles {
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+        static string RecordPath(string root) {
+            return Path.Combine(root, "Mods", "Launcher", "generated.json");
+        }
+        static Dictionary<string, string> Read(string root) {
+            string path = RecordPath(root);
+            return (File.Exists(path) ? Json.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : null)
+                ?? new Dictionary<string, string>();
+        }
+        static string Hash(string root, string relative) {
+            string path = Path.Combine(root, relative);
+            return File.Exists(path) ? CustomQuests.Hash(File.ReadAllBytes(path)) : null;
+        }
+        public static bool Missing(string root, IEnumerable<string> paths) {
+            Dictionary<string, string> saved = Read(root);
+            string hash;
+            return paths.Any(relative => !saved.TryGetValue(relative, out hash) || hash != Hash(root, relative));
+        }
+        public static void Record(string root, IEnumerable<string> paths) {
+            Dictionary<string, string> saved = Read(root);
+            foreach (string relative in paths) {
+                saved[relative] = Hash(root, relative);
+            }
+            string path = RecordPath(root), temp = path + ".new";
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(temp, Json.Serialize(saved), new System.Text.UTF8Encoding(false));
+            if (File.Exists(path)) {
+                File.Replace(temp, path, null);
+            } else {
+                File.Move(temp, path);
+            }
+        }
+    }
+
+    /// <summary>
     /// Writes a fixed-layout binary index locating each companion sprite inside the UI texture
     /// archives, and keeps it in step with those archives.
     /// </summary>

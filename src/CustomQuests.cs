@@ -21,7 +21,7 @@ namespace Cylerio {
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
         private const string QuestArchive = "Data/Quest/Quest.pak";
-        private const string EnglishArchive = "L10N/ENU/data/data.pak";
+        private const string EnglishArchive = "L10N/enu/data/data.pak";
 
         private static string BackupRootFor(string root, string configured) {
             string def = Path.GetFullPath(Path.Combine(root, "..", "Control", "Backups", "CustomQuests"));

@@ -81,7 +81,7 @@ namespace Cylerio
         /// removed. Example: packs "D:\P" with "Mods/Languages/Packs/rus/data/data.pak" gives
         /// "D:\P\rus\data\data.pak".
         /// </summary>
-        private static string Source(
+        internal static string Source(
             string root, string packs, string relative)
         {
             var prefix = Folder + @"/Packs/";
@@ -91,7 +91,7 @@ namespace Cylerio
             return PathAt(packs, relative.Substring(prefix.Length));
         }
 
-        private static string Pack(
+        internal static string Pack(
             string root, string code, string part, string packs)
         {
             var candidate = Folder + @"/Packs/" + code + "/" + part;

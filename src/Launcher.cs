@@ -12,9 +12,150 @@ using System.IO.Compression;
 using Microsoft.Win32;
 using System.Linq;
 using System.Windows.Controls.Primitives;
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Markup;
 
 namespace Cylerio
 {
+    /// <summary>
+    /// The program's start, and the game start that the 开始游戏 button runs. Holds no WPF field,
+    /// so the game start runs without a window.
+    /// </summary>
+    public static class Launcher {
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+        [STAThread]
+        public static void Main(string[] args) {
+            // The launcher is installed in the client's Mods/Launcher.
+            string root = Path.GetFullPath(args.Length > 0 ? args[0]
+                : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..")).TrimEnd(Path.DirectorySeparatorChar);
+            new Application().Run(new LauncherWindow(root).Window);
+        }
+
+        public static void Open(string path) { Process.Start("explorer.exe", "\"" + path + "\""); }
+
+        public static string ConnectionPath(string root) { return Path.Combine(root, "Mods", "Launcher", "connection.json"); }
+
+        public static Preferences ReadPreferences(string root) {
+            return Json.ConvertToType<Preferences>(LanguageSelection.Preferences(root));
+        }
+
+        /// <summary>
+        /// Carries out the saved choices, then starts the client and waits for its window. Each
+        /// step's report goes to report; a step that throws stops the start, its message is
+        /// reported and null is returned.
+        /// </summary>
+        public static Process Start(string root, Action<string> report) {
+            try {
+                Preferences preferences = ReadPreferences(root);
+                ConnectionSettings connection = Json.Deserialize<ConnectionSettings>(File.ReadAllText(ConnectionPath(root)));
+                report(ModCatalog.Apply(root));
+                report(CylerioInterface.Apply(root));
+                if (Directory.Exists(Path.Combine(root, "Mods", "CustomQuests", "Quests"))) report(CustomQuests.Sync(root, false));
+                report(CompanionArt.Refresh(root));
+                Languages.Sweep(root);
+                LanguageResult language = Languages.Prepare(root, preferences.TextLanguage, preferences.VoiceLanguage);
+                report(language.Summary);
+                if (preferences.Fullscreen) {
+                    int width, height; DisplaySettings.GetNativeResolution(out width, out height);
+                    DisplaySettings.Apply(root, width, height); report("全屏：" + width + "×" + height + "。");
+                }
+                string arguments = connection.Arguments ?? "";
+                Match ip = Regex.Match(arguments, @"(?i)(?:^|\s)-ip:([^\s]+)");
+                if (ip.Success) arguments = ServerConnection.ResolveClientArguments(arguments, ip.Groups[1].Value);
+                var start = new ProcessStartInfo(Path.Combine(root, "bin64", "aion.bin"), Languages.Arguments(arguments, language.Locale)) {
+                    UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin64") };
+                Languages.SetModTextEnvironment(start, root, language);
+                Process client = Process.Start(start);
+                report("正在启动永恒之塔……");
+                while (!client.WaitForExit(250)) {
+                    IntPtr window = ClientWindow.Find(client.Id);
+                    if (window != IntPtr.Zero && ClientWindow.IsWindowVisible(window)) { report("永恒之塔已启动。"); return client; }
+                }
+                throw new InvalidOperationException("永恒之塔在打开窗口前已退出（代码 " + client.ExitCode + "）。");
+            } catch (Exception e) { report(e.Message); return null; }
+        }
+    }
+
+    /// <summary>
+    /// The launcher's window: 开始游戏, the mods page, the language pickers, the login server and
+    /// the two start preferences.
+    /// </summary>
+    sealed class LauncherWindow {
+        public readonly Window Window;
+        readonly string root;
+        readonly LanguageSelector languages;
+        bool busy;
+
+        T Find<T>(string name) where T : class { return Window.FindName(name) as T; }
+
+        public LauncherWindow(string root) {
+            this.root = root;
+            using (Stream stream = typeof(LauncherWindow).Assembly.GetManifestResourceStream("Cylerio.Launcher.xaml")) Window = (Window)XamlReader.Load(stream);
+            LanguageSelector.Theme(Window);
+            languages = new LanguageSelector(root, false);
+            Find<ContentControl>("LanguageHost").Content = languages.View;
+            var mods = new ModsPage(Window, root, () => busy, ModCatalog.Running);
+            Find<Button>("OpenMods").Click += delegate { mods.Open(); };
+            Find<Button>("StartGame").Click += delegate { StartGame(); };
+            Preferences preferences;
+            try { preferences = Launcher.ReadPreferences(root); }
+            catch (Exception e) { preferences = new Preferences(); Status(e.Message); }
+            foreach (string name in new[] { "Fullscreen", "CloseAfter" }) {
+                var box = Find<CheckBox>(name); string field = name;
+                box.IsChecked = name == "Fullscreen" ? preferences.Fullscreen : preferences.CloseAfter;
+                RoutedEventHandler save = delegate {
+                    try { LanguageSelection.SaveFields(root, new Dictionary<string, object> { { field, box.IsChecked == true } }); }
+                    catch (Exception e) { Status(e.Message); }
+                };
+                box.Checked += save; box.Unchecked += save;
+            }
+            try {
+                string arguments = new JavaScriptSerializer().Deserialize<ConnectionSettings>(File.ReadAllText(Launcher.ConnectionPath(root))).Arguments ?? "";
+                Find<TextBox>("ServerHost").Text = Regex.Match(arguments, @"(?i)(?:^|\s)-ip:([^\s]+)").Groups[1].Value;
+                Find<TextBox>("ServerPort").Text = Regex.Match(arguments, @"(?i)(?:^|\s)-port:([^\s]+)").Groups[1].Value;
+                Probe();
+            } catch (Exception e) { Status(e.Message); }
+            Find<Button>("SaveServer").Click += delegate {
+                try {
+                    int port; if (!int.TryParse(Find<TextBox>("ServerPort").Text, out port)) port = 0;
+                    ServerConnection.Save(Launcher.ConnectionPath(root), Find<TextBox>("ServerHost").Text.Trim(), port);
+                    Status("登录服务器已保存。"); Probe();
+                } catch (Exception e) { Status(e.Message); }
+            };
+        }
+
+        void Status(string text) { Window.Dispatcher.Invoke(new Action(() => Find<TextBlock>("Status").Text = text)); }
+
+        void Probe() {
+            string host = Find<TextBox>("ServerHost").Text.Trim(), portText = Find<TextBox>("ServerPort").Text;
+            var line = Find<TextBlock>("ServerState");
+            line.Text = "正在检查服务器……";
+            Task.Run(() => {
+                int port; bool reached;
+                try { reached = int.TryParse(portText, out port) && ServerConnection.Probe(host, port, 3000); } catch (Exception) { reached = false; }
+                Window.Dispatcher.Invoke(new Action(() => line.Text = reached ? "服务器可以连接。" : "服务器没有响应。"));
+            });
+        }
+
+        void StartGame() {
+            if (busy) return;
+            busy = true; languages.SetEnabled(false); Find<Button>("StartGame").IsEnabled = false;
+            Task.Run(() => {
+                Process client = Launcher.Start(root, Status);
+                bool close = client != null && Launcher.ReadPreferences(root).CloseAfter;
+                Window.Dispatcher.Invoke(new Action(() => {
+                    busy = false; languages.SetEnabled(true); Find<Button>("StartGame").IsEnabled = true;
+                    if (close) Window.Close();
+                }));
+            });
+        }
+    }
+
     // Quest archives are ZIP records with their own signatures, and the first
     // bytes of each member body are XORed with a key table. Rebuilt archives
     // are validated in memory before they are returned.
@@ -166,7 +307,7 @@ namespace Cylerio
 
         // Turns a standard ZIP into the quest archive format: masks the start
         // of each member body and rewrites the record signatures.
-        static byte[] NativeZip(byte[] bytes, int version) {
+        internal static byte[] NativeZip(byte[] bytes, int version) {
             byte[] key = QuestPakKeys.Keys[version - 1];
             int p = 0;
             while (U32(bytes, p) == 0x04034b50) {
@@ -257,6 +398,18 @@ namespace Cylerio
                         throw new InvalidDataException("Unrelated compressed quest archive member changed.");
                 return saved;
             }
+        }
+    }
+
+    // The client's own key tables are not part of this launcher. These two tables, for archive
+    // versions 1 and 2, are the project's own fixed bytes, and every archive made here uses them.
+    // Each covers the furthest byte Payload reads: offset 1023 plus 32.
+    static class QuestPakKeys {
+        internal static readonly byte[][] Keys = { Table(0x5a, 131), Table(0xc3, 197) };
+        static byte[] Table(int seed, int step) {
+            byte[] table = new byte[1056];
+            for (int i = 0; i < table.Length; i++) table[i] = (byte)(seed + i * step ^ i >> 3);
+            return table;
         }
     }
 

@@ -233,7 +233,7 @@ namespace Cylerio {
             if (desired != "on" && desired != "off") throw new ArgumentException("Unknown mod state: " + desired);
             ModSwitchState state = ReadSwitch(mod.Folder); state.Desired = desired; SaveSwitch(mod.Folder, state); mod.Desired = desired;
         }
-        private static bool Running() { foreach (string n in new string[] { "aion", "aion.bin" })
+        internal static bool Running() { foreach (string n in new string[] { "aion", "aion.bin" })
             foreach (var p in Process.GetProcessesByName(n)) { using (p) { if (!p.HasExited) return true; } } return false; }
         private static string Hash(string path) { return CustomQuests.Hash(File.ReadAllBytes(path)); }
         private static void Move(string from, string to) {

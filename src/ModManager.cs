@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 
 namespace Cylerio {
+    public enum ModKind { Fixed, Required, Switchable, Interface }
     public sealed class ModEntry {
         public string Name;
         public string Folder;
