@@ -93,7 +93,9 @@ namespace StandInClient {
 
         static string Flip(string line) { return new string(line.Select(c => (char)(c ^ 0xFF)).ToArray()); }
 
-        static void Quest(int id, string folder, string title, string summary) {
+        /// <summary>Writes a custom quest package into a client folder's Mods/CustomQuests/Quests.</summary>
+        public static void Quest(string client, int id, string folder, string title, string summary) {
+            root = Path.GetFullPath(client);
             string at = "Mods/CustomQuests/Quests/" + folder + "/";
             Write(at + "quest.json", "{\"Id\":" + id + ",\"Title\":\"" + title + "\"}");
             Write(at + "quest.xml", "<quest><id>" + id + "</id><name>Q" + id + "</name><desc>STR_QUEST_Q" + id + "</desc></quest>");
@@ -193,8 +195,8 @@ namespace StandInClient {
             Write("Mods/CylerioUI/layout/cylerio_hud.cfg", "hud=layout\n");
             // Custom quests, the language pack library and the launcher's own settings.
             Write("Mods/CustomQuests/settings.json", "{}");
-            Quest(900001, "lost_letter", "Lost Letter", "Find the lost letter.");
-            Quest(900002, "old_map", "Old Map", "Follow the old map.");
+            Quest(root, 900001, "lost_letter", "Lost Letter", "Find the lost letter.");
+            Quest(root, 900002, "old_map", "Old Map", "Follow the old map.");
             Write("Mods/Languages/catalog.json", "[{\"code\":\"chs\",\"kind\":\"voice\"}]");
             Write("Mods/Launcher/preferences.json", "{\"TextLanguage\":\"enu\",\"VoiceLanguage\":\"enu\",\"Fullscreen\":true,\"CloseAfter\":false}");
             Write("Mods/Launcher/connection.json", "{\"Arguments\":\"-ip:localhost -port:2106 -noweb\"}");
