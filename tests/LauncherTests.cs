@@ -33,5 +33,17 @@ namespace Cylerio.Tests {
             Assert.Equal("hud=layout\n", Client.Text(root, "bin64/cylerio_hud.cfg"));
             Assert.True(File.Exists(Client.At(root, "L10N/fra/data/data.pak")));
         }
+
+        [Fact]
+        public void AStepThatThrowsStopsTheStartBeforeTheClient() {
+            string root = Client.Make();
+            StandInClient.ClientFolder.Quest(root, 1001, "clash", "Clash", "Clash.");
+            var reports = new List<string>();
+            Assert.Null(Launcher.Start(root, reports.Add));
+            Assert.Equal("Custom quest conflicts with an existing client record: q:1001.", reports.Last());
+            Assert.Equal(3, reports.Count);
+            Thread.Sleep(500);
+            Assert.False(File.Exists(Client.At(root, "client-run.txt")));
+        }
     }
 }
