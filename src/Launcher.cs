@@ -14,7 +14,6 @@ using System.Linq;
 using System.Windows.Controls.Primitives;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Markup;

@@ -66,7 +66,7 @@ namespace Cylerio.Tests {
             Assert.Equal("{\"Arguments\":\"-cc:1 -noweb -ip:127.0.0.1 -port:2107\",\"Other\":2}", File.ReadAllText(path));
             Assert.Throws<InvalidDataException>(() => ServerConnection.Save(path, "http://server/", 2107));
             Assert.Throws<InvalidDataException>(() => ServerConnection.Save(path, "127.0.0.1", 70000));
-            Assert.Equal(1, Directory.GetFiles(Path.GetDirectoryName(path), "connection.json*").Length);
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path), "connection.json*"));
             Assert.Contains("-port:2107", File.ReadAllText(path));
         }
     }

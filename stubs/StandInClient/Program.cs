@@ -17,9 +17,10 @@ namespace StandInClient {
             string record = "arguments=" + string.Join(" ", args) + "\n";
             foreach (string name in new[] { "CYLERIO_TEXT_LANGUAGE", "CYLERIO_MOD_TEXT", "CYLERIO_WEB_TEXT" })
                 record += name + "=" + Environment.GetEnvironmentVariable(name) + "\n";
-            File.WriteAllText(Path.Combine(root, "client-run.txt.new"), record);
-            File.Copy(Path.Combine(root, "client-run.txt.new"), Path.Combine(root, "client-run.txt"), true);
-            File.Delete(Path.Combine(root, "client-run.txt.new"));
+            string path = Path.Combine(root, "client-run.txt");
+            File.WriteAllText(path + ".new", record);
+            File.Delete(path);
+            File.Move(path + ".new", path);
             Thread.Sleep(3000);
             return 0;
         }
