@@ -44,14 +44,8 @@ namespace Cylerio {
             foreach (string relative in paths) {
                 saved[relative] = Hash(root, relative);
             }
-            string path = RecordPath(root), temp = path + ".new";
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(temp, Json.Serialize(saved), new System.Text.UTF8Encoding(false));
-            if (File.Exists(path)) {
-                File.Replace(temp, path, null);
-            } else {
-                File.Move(temp, path);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(RecordPath(root)));
+            CustomQuests.SaveState(RecordPath(root), saved);
         }
     }
 

@@ -136,7 +136,7 @@ namespace Cylerio {
         /// </summary>
         private static void Closed() { foreach (string name in new[]{ "aion", "aion.bin" }) foreach (Process p in Process.GetProcessesByName(name)) using (p) if (!p.HasExited) throw new InvalidOperationException("Close Aion normally before applying changed custom quests. Unchanged quests can be reused by additional clients."); }
 
-        private static void SaveState(string path, QuestInstallState state) {
+        internal static void SaveState(string path, object state) {
             // Writing beside the target and then replacing means a failed write never truncates
             // the existing state.
             string tmp = path + ".new"; File.WriteAllText(tmp, Json.Serialize(state), Utf8);

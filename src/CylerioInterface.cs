@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Web.Script.Serialization;
 
 namespace Cylerio {
@@ -54,9 +53,7 @@ namespace Cylerio {
         }
 
         private static void Save(string root, InterfaceState state) {
-            string path = StatePath(root), temp = path + ".new";
-            File.WriteAllText(temp, Json.Serialize(state), new UTF8Encoding(false));
-            if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+            CustomQuests.SaveState(StatePath(root), state);
         }
 
         public static void SetDesired(string root, string desired) {
@@ -93,7 +90,8 @@ namespace Cylerio {
             // Length and write time show whether another program rewrote a file since it was applied.
             bool stamped = state.Stamps.All(x => {
                 string path = ModCatalog.ClientPath(root, x.Key);
-                return File.Exists(path) && x.Value != null && Stamp(path).Length == x.Value.Length && Stamp(path).Ticks == x.Value.Ticks;
+                InterfaceStamp now = File.Exists(path) ? Stamp(path) : null;
+                return now != null && x.Value != null && now.Length == x.Value.Length && now.Ticks == x.Value.Ticks;
             });
             if (state.Applied == state.Desired && AppliedTheme(manifest, state) == theme && stamped) return "Cylerio 界面未变更（" + state.Desired + "）。";
             if (ModCatalog.Running()) return "Cylerio 界面：永恒之塔正在运行；关闭所有客户端后下次开始游戏时切换。";

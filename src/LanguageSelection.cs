@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Web.Script.Serialization;
 
 namespace Cylerio {
@@ -67,10 +66,8 @@ namespace Cylerio {
         public static void SaveFields(string root, Dictionary<string, object> fields) {
             Dictionary<string, object> preferences = Preferences(root);
             foreach (var field in fields) preferences[field.Key] = field.Value;
-            string path = PreferencesPath(root), temp = path + ".new";
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(temp, Json.Serialize(preferences), new UTF8Encoding(false));
-            if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(PreferencesPath(root)));
+            CustomQuests.SaveState(PreferencesPath(root), preferences);
         }
     }
 
@@ -97,15 +94,11 @@ namespace Cylerio {
             return "~Lang/" + Guid.NewGuid().ToString("N");
         }
 
-        private static bool Linked(FileSystemInfo item) {
-            return (item.Attributes & FileAttributes.ReparsePoint) != 0;
-        }
-
         public static void NoLinks(string root, string relative) {
             string path = root;
             foreach (string part in relative.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries)) {
                 path = Path.Combine(path, part);
-                if (Directory.Exists(path) && Linked(new DirectoryInfo(path)))
+                if (Directory.Exists(path) && Languages.Linked(path))
                     throw new IOException("Language staging folders must not be links: " + relative);
             }
         }
@@ -122,7 +115,7 @@ namespace Cylerio {
 
         private static void Remove(DirectoryInfo folder) {
             if (!folder.Exists) return;
-            if (!Linked(folder))
+            if (!Languages.Linked(folder.FullName))
                 foreach (FileSystemInfo item in folder.EnumerateFileSystemInfos())
                     if (item is DirectoryInfo) Remove((DirectoryInfo)item); else item.Delete();
             folder.Delete();

@@ -128,7 +128,7 @@ namespace Cylerio
         /// <summary>
         /// ReparsePoint covers both symbolic links and junctions.
         /// </summary>
-        private static bool Linked(string path)
+        internal static bool Linked(string path)
         {
             return (File.GetAttributes(path) &
                 FileAttributes.ReparsePoint) != 0;

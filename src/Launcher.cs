@@ -39,6 +39,17 @@ namespace Cylerio
 
         public static string ConnectionPath(string root) { return Path.Combine(root, "Mods", "Launcher", "connection.json"); }
 
+        public static ConnectionSettings ReadConnection(string root) {
+            return Json.Deserialize<ConnectionSettings>(File.ReadAllText(ConnectionPath(root)));
+        }
+
+        /// <summary>
+        /// The value of a client switch such as -ip:, in any case; empty when it is absent.
+        /// </summary>
+        public static string Switch(string arguments, string name) {
+            return Regex.Match(arguments, @"(?i)(?:^|\s)-" + name + @":([^\s]+)").Groups[1].Value;
+        }
+
         public static Preferences ReadPreferences(string root) {
             return Json.ConvertToType<Preferences>(LanguageSelection.Preferences(root));
         }
@@ -51,7 +62,7 @@ namespace Cylerio
         public static Process Start(string root, Action<string> report) {
             try {
                 Preferences preferences = ReadPreferences(root);
-                ConnectionSettings connection = Json.Deserialize<ConnectionSettings>(File.ReadAllText(ConnectionPath(root)));
+                ConnectionSettings connection = ReadConnection(root);
                 report(ModCatalog.Apply(root));
                 report(CylerioInterface.Apply(root));
                 if (Directory.Exists(Path.Combine(root, "Mods", "CustomQuests", "Quests"))) report(CustomQuests.Sync(root, false));
@@ -64,8 +75,8 @@ namespace Cylerio
                     DisplaySettings.Apply(root, width, height); report("全屏：" + width + "×" + height + "。");
                 }
                 string arguments = connection.Arguments ?? "";
-                Match ip = Regex.Match(arguments, @"(?i)(?:^|\s)-ip:([^\s]+)");
-                if (ip.Success) arguments = ServerConnection.ResolveClientArguments(arguments, ip.Groups[1].Value);
+                string ip = Switch(arguments, "ip");
+                if (ip.Length > 0) arguments = ServerConnection.ResolveClientArguments(arguments, ip);
                 var start = new ProcessStartInfo(Path.Combine(root, "bin64", "aion.bin"), Languages.Arguments(arguments, language.Locale)) {
                     UseShellExecute = false, WorkingDirectory = Path.Combine(root, "bin64") };
                 Languages.SetModTextEnvironment(start, root, language);
@@ -114,9 +125,9 @@ namespace Cylerio
                 box.Checked += save; box.Unchecked += save;
             }
             try {
-                string arguments = new JavaScriptSerializer().Deserialize<ConnectionSettings>(File.ReadAllText(Launcher.ConnectionPath(root))).Arguments ?? "";
-                Find<TextBox>("ServerHost").Text = Regex.Match(arguments, @"(?i)(?:^|\s)-ip:([^\s]+)").Groups[1].Value;
-                Find<TextBox>("ServerPort").Text = Regex.Match(arguments, @"(?i)(?:^|\s)-port:([^\s]+)").Groups[1].Value;
+                string arguments = Launcher.ReadConnection(root).Arguments ?? "";
+                Find<TextBox>("ServerHost").Text = Launcher.Switch(arguments, "ip");
+                Find<TextBox>("ServerPort").Text = Launcher.Switch(arguments, "port");
                 Probe();
             } catch (Exception e) { Status(e.Message); }
             Find<Button>("SaveServer").Click += delegate {

@@ -26,12 +26,5 @@ namespace Cylerio.Tests {
         public static byte[] Bytes(string root, string relative) { return File.ReadAllBytes(At(root, relative)); }
         public static string Text(string root, string relative) { return File.ReadAllText(At(root, relative)); }
         public static void Write(string root, string relative, string text) { File.WriteAllText(At(root, relative), text); }
-
-        /// <summary>A hash of every file under the folder, to show that nothing changed.</summary>
-        public static string Snapshot(string root, string relative) {
-            string folder = At(root, relative);
-            return string.Join("\n", Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal)
-                .Select(x => x.Substring(folder.Length) + " " + CustomQuests.Hash(File.ReadAllBytes(x))));
-        }
     }
 }
