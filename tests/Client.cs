@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 
 namespace Cylerio.Tests {
     /// <summary>A fresh stand-in client folder for each test, copied from one made per run.</summary>
