@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 namespace Cylerio {
 public static class ServerConnection {
     public static bool Probe(string host, int port, int timeoutMilliseconds) {
-        ValidateHost(host);
+        host = ValidateHost(host);
         if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException("port");
         if (timeoutMilliseconds < 1 || timeoutMilliseconds > 10000)
             throw new ArgumentOutOfRangeException("timeoutMilliseconds");
@@ -40,7 +40,7 @@ public static class ServerConnection {
     }
 
     public static string ResolveClientArguments(string arguments, string host) {
-        ValidateHost(host);
+        host = ValidateHost(host);
         if (arguments == null) throw new ArgumentNullException("arguments");
 
         string address = host;
@@ -77,7 +77,7 @@ public static class ServerConnection {
     }
 
     public static void Save(string path, string host, int port) {
-        ValidateHost(host);
+        host = ValidateHost(host);
         if (port < 1 || port > 65535)
             throw new InvalidDataException("Login port must be between 1 and 65535.");
 

@@ -101,6 +101,10 @@ namespace Cylerio {
         /// The trailing comma keeps quest 1 from matching rows of quest 12.
         /// </summary>
         private static string Rows(string csv, int id) { string prefix = id + ","; return String.Concat(Lines(csv).Where(s => s.StartsWith(prefix, StringComparison.Ordinal))); }
+        /// <summary>
+        /// A last line without a line break gets one, so rows appended after it start a line of their own.
+        /// </summary>
+        private static string Ended(string csv) { return csv.Length == 0 || csv.EndsWith("\n", StringComparison.Ordinal) || csv.EndsWith("\r", StringComparison.Ordinal) ? csv : csv + "\r\n"; }
 
         /// <summary>
         /// XOR keystream seeded only from the file name without extension. The same call encrypts
@@ -180,12 +184,12 @@ namespace Cylerio {
                 // stored bytes.
                 byte[] oldBytes = englishPak.Contains(dialogPath) ? englishPak.Read(dialogPath) : null; Expect(oldState, "d:" + id, oldBytes == null ? null : Hash(oldBytes), adopt); bool dialogSame = oldBytes != null && XNode.DeepEquals(Xml(DecodeHtml(oldBytes, dialog)), html);
                 if (adopt && !dialogSame) throw new InvalidDataException("Installed dialogue differs from its custom quest folder."); byte[] encoded = dialogSame ? oldBytes : EncodeHtml(htmlText, dialog); if (!dialogSame) englishReplacements.Add(dialogPath, encoded); Own(next, "d:" + id, Hash(encoded));
-                string csv = Read(Path.Combine(folder, "quest_script_monster.csv")), old = Rows(monster, metaPackage.Id); if (Lines(csv).Any(line => !line.StartsWith(id + ",", StringComparison.Ordinal))) throw new InvalidDataException("Custom quest monster guidance has another quest ID.");
+                string csv = Ended(Read(Path.Combine(folder, "quest_script_monster.csv"))), old = Rows(monster, metaPackage.Id); if (Lines(csv).Any(line => !line.StartsWith(id + ",", StringComparison.Ordinal))) throw new InvalidDataException("Custom quest monster guidance has another quest ID.");
                 // Missing rows and an empty package CSV both count as no record (null).
                 Expect(oldState, "c:" + id, old.Length == 0 ? null : Hash(Utf8.GetBytes(old)), adopt);
                 if (adopt && csv != old) throw new InvalidDataException("Installed custom quest monster guidance differs.");
                 // This quest's old rows are dropped and the package rows are appended at the end.
-                if (old != csv) monster = String.Concat(Lines(monster).Where(line => !line.StartsWith(id + ",", StringComparison.Ordinal))) + csv; Own(next, "c:" + id, csv.Length == 0 ? null : Hash(Utf8.GetBytes(csv)));
+                if (old != csv) monster = Ended(String.Concat(Lines(monster).Where(line => !line.StartsWith(id + ",", StringComparison.Ordinal)))) + csv; Own(next, "c:" + id, csv.Length == 0 ? null : Hash(Utf8.GetBytes(csv)));
             }
             // Every previously owned record must be claimed again, so a removed package folder
             // blocks the run.

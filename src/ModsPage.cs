@@ -345,8 +345,8 @@ public sealed class ModsPage {
     // The row may have been built before a launch began, so busy is checked again here. Render
     // rebuilds every row, which puts the clicked control back to the saved value.
     if (busy()) {
-      Note("请等待当前启动完成后再更改模组。", true);
       Render();
+      Note("请等待当前启动完成后再更改模组。", true);
       return false;
     }
     try {
@@ -354,10 +354,10 @@ public sealed class ModsPage {
     } catch (Exception ex) {
       if (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException ||
           ex is InvalidOperationException) {
-        Note(mod.Info.Title + " 未更改：" + ex.Message, true);
         // Rereading the catalog after a failed save makes the rows show what is actually stored,
-        // not what was clicked.
+        // not what was clicked. The note follows, since Refresh resets it.
         Refresh();
+        Note(mod.Info.Title + " 未更改：" + ex.Message, true);
         return false;
       }
       throw;
@@ -373,8 +373,8 @@ public sealed class ModsPage {
   // 主题独立于界面状态保存。
   private void ChangeTheme(ModEntry mod, string theme, TextBlock status) {
     if (busy()) {
-      Note("请等待当前启动完成后再更改模组。", true);
       Render();
+      Note("请等待当前启动完成后再更改模组。", true);
       return;
     }
     try {
@@ -382,8 +382,8 @@ public sealed class ModsPage {
     } catch (Exception ex) {
       if (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException ||
           ex is InvalidOperationException) {
-        Note(mod.Info.Title + " 未更改：" + ex.Message, true);
         Refresh();
+        Note(mod.Info.Title + " 未更改：" + ex.Message, true);
         return;
       }
       throw;

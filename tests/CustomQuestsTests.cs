@@ -30,6 +30,15 @@ namespace Cylerio.Tests {
         }
 
         [Fact]
+        public void SyncKeepsRowsApartWhenACsvLacksItsLastLineBreak() {
+            string root = Client.Make();
+            Client.Write(root, "Mods/CustomQuests/Quests/lost_letter/quest_script_monster.csv", "900001,210001,3");
+            CustomQuests.Sync(root, false);
+            Assert.Equal("1001,200001,5\n900001,210001,3\r\n900002,210001,3\n", System.Text.Encoding.UTF8.GetString(Pak(root, QuestArchive).Read("quest_script_monster.csv")));
+            Assert.Equal("Custom quests unchanged (2).", CustomQuests.Sync(root, false));
+        }
+
+        [Fact]
         public void SyncRefusesConflictsAndLeavesTheArchivesUntouched() {
             string root = Client.Make();
             StandInClient.ClientFolder.Quest(root, 1001, "clash", "Clash", "Clash.");

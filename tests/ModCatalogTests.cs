@@ -29,6 +29,12 @@ namespace Cylerio.Tests {
             Assert.Equal(new[] { "aether", "ember" }, mods["CylerioUI"].Themes.Select(x => x.id));
             Assert.Equal("aether", mods["CylerioUI"].Theme);
             Assert.Empty(mods["QuestHelper"].Missing);
+            // A broken state.json holds back only its own mod.
+            Client.Write(root, "Mods/QuestHelper/state.json", "{broken");
+            mods = ModCatalog.Read(root).ToDictionary(x => x.Name);
+            Assert.Equal(ModKind.Fixed, mods["QuestHelper"].Kind);
+            Assert.Equal(ModKind.Interface, mods["CylerioUI"].Kind);
+            Assert.Equal("没有可切换的文件模组。", ModCatalog.Apply(root));
         }
 
         [Fact]
