@@ -68,7 +68,7 @@ namespace Cylerio.Tests {
             Assert.Throws<InvalidDataException>(() => ServerConnection.Save(path, "127.0.0.1", 70000));
             Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path), "connection.json*"));
             Assert.Contains("-port:2107", File.ReadAllText(path));
-            // A host typed with surrounding spaces is saved trimmed, and a later save still replaces it.
+            // A host typed with a leading space is saved trimmed, and a later save still replaces it.
             ServerConnection.Save(path, " 127.0.0.2", 2108);
             ServerConnection.Save(path, "127.0.0.3", 2109);
             Assert.Equal("{\"Arguments\":\"-cc:1 -noweb -ip:127.0.0.3 -port:2109\",\"Other\":2}", File.ReadAllText(path));
