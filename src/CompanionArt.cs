@@ -133,10 +133,10 @@ namespace Cylerio {
                     if (archiveIndex < 0 || x < 0 || y < 0 || width <= 0 || height <= 0 || x > ushort.MaxValue || y > ushort.MaxValue || width > ushort.MaxValue || height > ushort.MaxValue || facing < 0 || facing > 2) {
                         throw new InvalidDataException("Unsupported companion sprite bounds: " + entry.Key);
                     }
-                    QuestPak archive2 = archives[archive];
+                    QuestPak pak = archives[archive];
                     // Matched case-insensitively, but the archive's own spelling is kept for reads
                     // and the cache key.
-                    string name = archive2.Names.FirstOrDefault(value => string.Equals(value, texture, StringComparison.OrdinalIgnoreCase));
+                    string name = pak.Names.FirstOrDefault(value => string.Equals(value, texture, StringComparison.OrdinalIgnoreCase));
                     if (name == null) {
                         throw new InvalidDataException("Companion artwork texture is missing: " + texture);
                     }
@@ -144,7 +144,7 @@ namespace Cylerio {
                     byte[] source;
                     // Each texture is read once, however many sprites share it.
                     if (!textures.TryGetValue(textureKey, out source)) {
-                        source = archive2.Read(name);
+                        source = pak.Read(name);
                         textures.Add(textureKey, source);
                     }
                     // The 128-byte minimum covers the "DDS " magic and the header; height is at
@@ -154,7 +154,7 @@ namespace Cylerio {
                             BitConverter.ToUInt32(source, 16) || y + height > BitConverter.ToUInt32(source, 12)) {
                         throw new InvalidDataException("Companion artwork has invalid DDS bounds: " + texture);
                     }
-                    QuestPakLocation location = archive2.Locate(name);
+                    QuestPakLocation location = pak.Locate(name);
                     // Only methods 0 and 8 are indexed, with both sizes capped at 16 MiB.
                     if ((location.Method != 0 && location.Method != 8) || location.Size > 16777216
                             || location.Compressed > 16777216) {

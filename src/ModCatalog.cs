@@ -181,10 +181,10 @@ namespace Cylerio {
             string fixedReason = string.Equals(mod.Info.Switch, "files", StringComparison.OrdinalIgnoreCase) ? SwitchProblem(root, mod, inventory) : "已写入游戏文件；启动器无可切换开关。";
             if (fixedReason != null) { mod.Kind = ModKind.Fixed; mod.Lock = "始终启用"; mod.Reason = fixedReason; return; }
             // An unreadable state.json holds back only this mod, which then stays as it is.
-            ModSwitchState state2; try { state2 = ReadSwitch(mod.Folder); }
+            ModSwitchState switchState; try { switchState = ReadSwitch(mod.Folder); }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)
                 { mod.Kind = ModKind.Fixed; mod.Lock = "状态无法读取"; mod.Reason = "state.json 无法读取：" + ex.Message; return; }
-            mod.Kind = ModKind.Switchable; mod.Desired = state2.Desired; mod.Applied = state2.Applied;
+            mod.Kind = ModKind.Switchable; mod.Desired = switchState.Desired; mod.Applied = switchState.Applied;
         }
         private static void Lock(ModEntry mod, string label, string reason) { mod.Kind = ModKind.Required; mod.Lock = label; mod.Reason = reason; }
         public static List<string> Movable(ModEntry mod) {
