@@ -712,13 +712,13 @@ namespace Cylerio
                             result[dialog] = Dialogue(english.Read(dialog),
                                 pak.Read(native), dialog, state);
                 }
-                var chineseFonts = new QuestPak(File.ReadAllBytes(PathAt(
+                var koreanFonts = new QuestPak(File.ReadAllBytes(PathAt(
                     root, @"Data/fonts/fonts.pak")));
-                var chineseUi = new QuestPak(File.ReadAllBytes(PathAt(
+                var koreanUi = new QuestPak(File.ReadAllBytes(PathAt(
                     root, @"Data/ui/ui.pak")));
                 foreach (var item in new[] { "fontshader.xml", "graphicchar.xml" })
-                    result["fonts/" + item] = chineseFonts.Read(item);
-                result["ui/ui_font.xml"] = chineseUi.Read("ui_font.xml");
+                    result["fonts/" + item] = koreanFonts.Read(item);
+                result["ui/ui_font.xml"] = koreanUi.Read("ui_font.xml");
             }
             // Runs for any pack that carries a notice catalog. A null result keeps the English
             // layout.
