@@ -613,20 +613,19 @@ namespace Cylerio
             if (text == "enu") return result;
             if (text != "kor")
             {
-                var native = textPack;
                 // Lookup ignores case. ToDictionary throws if two pack members differ only in
                 // case.
-                var supported = native.Names.ToDictionary(x => x.ToLowerInvariant());
+                var supported = textPack.Names.ToDictionary(x => x.ToLowerInvariant());
                 // Chinese may include a normalized identifier -> translation
                 // catalog for original-client NPC function labels. It is
                 // deliberately not consulted for official French or Korean.
                 Dictionary<string, string> chineseNpcFunctions = null;
                 // The Chinese catalog must be a non-empty map with no blank key or value. A bad
                 // catalog stops the run rather than being skipped.
-                if (text == "chs" && native.Contains(NpcFunctionMember))
+                if (text == "chs" && textPack.Contains(NpcFunctionMember))
                 {
                     chineseNpcFunctions = Json.Deserialize<Dictionary<string, string>>(
-                        Utf8.GetString(native.Read(NpcFunctionMember)));
+                        Utf8.GetString(textPack.Read(NpcFunctionMember)));
                     if (chineseNpcFunctions == null ||
                         chineseNpcFunctions.Count == 0 ||
                         chineseNpcFunctions.Any(row =>
@@ -640,15 +639,15 @@ namespace Cylerio
                     if (!supported.TryGetValue(item.ToLowerInvariant(), out var match)) continue;
                     if (item.StartsWith("strings/", StringComparison.OrdinalIgnoreCase) &&
                         item.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
-                        result[item] = Strings(english.Read(item), native.Read(match), state);
+                        result[item] = Strings(english.Read(item), textPack.Read(match), state);
                     else if (item.StartsWith("dialogs/", StringComparison.OrdinalIgnoreCase) &&
                         item.EndsWith(".html", StringComparison.OrdinalIgnoreCase))
-                        result[item] = Dialogue(english.Read(item), native.Read(match),
+                        result[item] = Dialogue(english.Read(item), textPack.Read(match),
                             item, state, chineseNpcFunctions);
                     else if (text == "chs" && item == "help/tutorial.html")
-                        result[item] = native.Read(match);
+                        result[item] = textPack.Read(match);
                     else if (item == "fonts/fontshader.xml")
-                        result[item] = FontFaces(english.Read(item), native.Read(match),
+                        result[item] = FontFaces(english.Read(item), textPack.Read(match),
                             new HashSet<string>(english.Names.Where(x =>
                                 x.StartsWith("fonts/", StringComparison.OrdinalIgnoreCase) &&
                                 x.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase))
@@ -657,16 +656,16 @@ namespace Cylerio
                             text == "rus");
                 }
                 // Every .ttf in the text pack is added, whether or not English has it.
-                foreach (var item in native.Names.Where(x =>
+                foreach (var item in textPack.Names.Where(x =>
                     x.StartsWith("fonts/", StringComparison.OrdinalIgnoreCase) &&
                     x.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase)))
-                    result[item] = native.Read(item);
+                    result[item] = textPack.Read(item);
                 // UI pages are taken only where English has the same member; no new UI page is
                 // added.
-                foreach (var item in native.Names.Where(x =>
+                foreach (var item in textPack.Names.Where(x =>
                     x.StartsWith("ui/", StringComparison.OrdinalIgnoreCase) &&
                     x.EndsWith(".html", StringComparison.OrdinalIgnoreCase)))
-                    if (english.Contains(item)) result[item] = native.Read(item);
+                    if (english.Contains(item)) result[item] = textPack.Read(item);
             }
             else
             {
@@ -785,7 +784,7 @@ namespace Cylerio
                 Write(work, RuntimeTextPath(member), bytes, state);
             }
         }
-        public static void SetModTextEnvironment(System.Diagnostics.ProcessStartInfo start,
+        public static void SetModTextEnvironment(ProcessStartInfo start,
             string root, LanguageResult result)
         {
             var state = result.State;
@@ -831,7 +830,7 @@ namespace Cylerio
             // L10N/fra/ or L10N/afl/, with no "." or ".." segment and no root. Any other entry
             // rejects the whole record.
             if (savedState != null && savedState.Outputs.Keys.Any(x =>
-                    !(x.StartsWith(Active + "/", StringComparison.Ordinal) || x.StartsWith("L10N/afl/", StringComparison.Ordinal)) ||
+                    !(x.StartsWith(Active + "/", StringComparison.Ordinal) || x.StartsWith(LegacyActive + "/", StringComparison.Ordinal)) ||
                     x.Split('/').Any(y => y == ".." || y == ".") || Path.IsPathRooted(x)))
                 throw new InvalidDataException(
                     "Invalid generated language ownership record.");
