@@ -89,10 +89,10 @@ public static class DisplaySettings {
     public static void Apply(string root, int width, int height) {
         if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException("width", "分辨率必须大于零。");
 
-        string systemConfig = System.IO.Path.Combine(root, "system.cfg");
-        string graphicsConfig = System.IO.Path.Combine(root, "SystemOptionGraphics.cfg");
-        byte[] originalSystem = System.IO.File.ReadAllBytes(systemConfig);
-        byte[] originalGraphics = System.IO.File.ReadAllBytes(graphicsConfig);
+        string systemConfig = Path.Combine(root, "system.cfg");
+        string graphicsConfig = Path.Combine(root, "SystemOptionGraphics.cfg");
+        byte[] originalSystem = File.ReadAllBytes(systemConfig);
+        byte[] originalGraphics = File.ReadAllBytes(graphicsConfig);
 
         // Values are written quoted, e.g. width 1920 gives r_Width = "1920".
         var systemValues = new Dictionary<string, string>(StringComparer.Ordinal) {
@@ -110,12 +110,12 @@ public static class DisplaySettings {
         byte[] patchedSystem = Patch(originalSystem, true, systemValues);
         byte[] patchedGraphics = Patch(originalGraphics, false, graphicsValues);
         try {
-            System.IO.File.WriteAllBytes(systemConfig, patchedSystem);
-            System.IO.File.WriteAllBytes(graphicsConfig, patchedGraphics);
+            File.WriteAllBytes(systemConfig, patchedSystem);
+            File.WriteAllBytes(graphicsConfig, patchedGraphics);
         } catch {
             // Either write failing puts both original contents back, then rethrows.
-            System.IO.File.WriteAllBytes(systemConfig, originalSystem);
-            System.IO.File.WriteAllBytes(graphicsConfig, originalGraphics);
+            File.WriteAllBytes(systemConfig, originalSystem);
+            File.WriteAllBytes(graphicsConfig, originalGraphics);
             throw;
         }
     }
