@@ -343,7 +343,7 @@ namespace Cylerio
         }
 
         public byte[] Build(Dictionary<string, byte[]> replacements) {
-            byte[] ZipBytes;
+            byte[] zipBytes;
             using (MemoryStream output = new MemoryStream()) {
                 // leaveOpen keeps output usable. Disposing the ZipArchive writes the central
                 // directory, so ToArray has to come after it.
@@ -354,10 +354,10 @@ namespace Cylerio
                         using (Stream target = entry.Open())
                             target.Write(item.Value, 0, item.Value.Length);
                     }
-                ZipBytes = output.ToArray();
+                zipBytes = output.ToArray();
             }
             // Parsing the converted bytes checks them and gives native records to copy from.
-            QuestPak native = new QuestPak(NativeZip(ZipBytes, version));
+            QuestPak native = new QuestPak(NativeZip(zipBytes, version));
             // Original members keep their order, and members that are not already present are
             // appended. An empty replacements map produces an archive without members, which the
             // constructor rejects.
