@@ -200,8 +200,8 @@ namespace Cylerio {
             // The originals feed the backup, the pre-write comparison and the rollback.
             Dictionary<string,byte[]> originals = new Dictionary<string,byte[]>(); foreach (string path in paks.Keys) originals.Add(path, File.ReadAllBytes(Path.Combine(root, path)));
             if (paks.Count > 0) {
-                // The backup must lie outside the client root. Trimming on 106 makes the separator
-                // prefix test work.
+                // The backup must lie outside the client root. Sync trimmed the root's trailing
+                // separator, which makes the separator prefix test work.
                 Closed(); QuestSettings settings = Json.Deserialize<QuestSettings>(Read(Path.Combine(modRoot, "settings.json"))); string backupRoot = BackupRootFor(root, settings.BackupRoot); if (backupRoot.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || backupRoot == root) throw new InvalidDataException("Custom quest backups must be outside the client.");
                 // Tick-level time gives each run its own backup folder.
                 string backup = Path.Combine(backupRoot, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fffffff")); Directory.CreateDirectory(backup);
