@@ -1,5 +1,5 @@
-// Makes a stand-in client folder: the game client's own data that the launcher's jobs read and
-// change, made from the plain sources below by the launcher's own archive classes. The client's
+// Makes a stand-in client folder: the game client's own data that the launcher reads and
+// changes, made from the plain sources below by the launcher's own archive classes. The client's
 // real data cannot be had; every archive here is masked with QuestPakKeys' table 1.
 using System;
 using System.Collections.Generic;
